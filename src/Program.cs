@@ -63,7 +63,7 @@ static class Setup {
     sealed class SetupForm : Form {
         readonly TextBox path = new TextBox();
         readonly Button install = new Button();
-        readonly Button launch = new Button();
+        readonly Button close = new Button();
         readonly Label status = new Label();
         readonly CheckBox run = new CheckBox();
         internal SetupForm() {
@@ -78,9 +78,9 @@ static class Setup {
             // The path is read on the UI thread before Task.Run. The controls stay disabled after
             // a successful install and are re-enabled only when it fails.
             install.Text = "Installer"; install.SetBounds(30,270,150,42); install.BackColor = Color.FromArgb(23,63,138); install.ForeColor = Color.White; install.Click += async delegate { install.Enabled = path.Enabled = browse.Enabled = false; status.Text = "Extraction et vérification des fichiers…"; try { var target = path.Text; await Task.Run(delegate { Install(target); }); status.Text = "FenbeNix 0.10.8 est installé. Les fichiers ont été vérifiés."; install.Text = "Installé"; if (run.Checked) { var psi = new ProcessStartInfo(Path.Combine(target, "fenbenix_reader.exe")); psi.WorkingDirectory = target; psi.UseShellExecute=true; try { Process.Start(psi); } catch (Exception ex) { status.Text = "FenbeNix 0.10.8 est installé, mais n’a pas pu être ouvert : " + ex.Message; } } } catch (Exception ex) { status.Text = "Installation interrompue : " + ex.Message; install.Enabled = path.Enabled = browse.Enabled = true; } };
-            launch.Text = "Fermer"; launch.SetBounds(193,270,120,42); launch.Click += delegate { Close(); };
+            close.Text = "Fermer"; close.SetBounds(193,270,120,42); close.Click += delegate { Close(); };
             status.Text = "Choisissez votre dossier d’installation pour FenbeNix."; status.SetBounds(30,332,610,42);
-            Controls.AddRange(new Control[]{title,sub,pathLabel,path,browse,run,install,launch,status});
+            Controls.AddRange(new Control[]{title,sub,pathLabel,path,browse,run,install,close,status});
         }
     }
 }
